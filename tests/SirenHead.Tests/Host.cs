@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Configuration;
+using GameNetcodeStuff;
+using UnityEngine;
+using Xunit;
+
+// The host is static (one plug-in, one engine, one round at a time), so the tests run one by one.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SirenHead.Tests
+{
+    /// <summary>
+    /// Does BepInEx's and the game's part for the tests: the plug-in loaded once per run as the
+    /// loader does, then for each test a fresh scene with a round, players and a Forest Keeper.
+    /// </summary>
+    internal static class Host
+    {
+        internal const float Frame = 1f / 60f;
+        internal static readonly string ConfigFile;
+        /// <summary>What the plug-in logged while it loaded.</summary>
+        internal static readonly string LoadLog;
+
+        static Host()
+        {
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "sirenhead-tests-" + Guid.NewGuid().ToString("N"));
+            ConfigFile = Path.Combine(Paths.ConfigPath, "taldador.sirenhead.cfg");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            // A user's edit made before the game starts.
+            File.WriteAllText(ConfigFile, "[Detection]\nGiveUpDistance = 150.5\n");
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            LoadLog = log.ToString();
+        }
+
+        /// <summary>A fresh scene: a round with a player at each position (the first is local), and a giant at the origin, started.</summary>
+        internal static ForestGiantAI Spawn(out PlayerControllerB[] players, params Vector3[] positions)
+        {
+            Engine.Clear();
+            players = Round.Begin(positions);
+            ForestGiantAI giant = ForestKeeper.Spawn(Vector3.zero);
+            Engine.Step(Frame);
+            return giant;
+        }
+
+        internal static void Run(float seconds, Action eachFrame = null)
+        {
+            for (float t = 0f; t < seconds; t += Frame)
+            {
+                eachFrame?.Invoke();
+                Engine.Step(Frame);
+            }
+        }
+
+        /// <summary>Sets a config entry for one test and puts the old value back when disposed.</summary>
+        internal static IDisposable Set<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            entry.Value = value;
+            return new Restore(() => entry.Value = old);
+        }
+
+        internal static AudioSource Source(ForestGiantAI giant, string name) =>
+            Array.Find(giant.GetComponentsInChildren<AudioSource>(true), s => s.name == name);
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action undo;
+            internal Restore(Action undo) => this.undo = undo;
+            public void Dispose() => undo();
+        }
+    }
+}
