@@ -43,23 +43,43 @@ namespace SirenHead.Tests
             LoadLog = log.ToString();
         }
 
-        /// <summary>A fresh scene: a round with a player at each position (the first is local), and a giant at the origin, started.</summary>
+        /// <summary>
+        /// A fresh scene: a giant at the origin, started while the players are far off, then a
+        /// player placed at each position (the first is the local one).
+        /// </summary>
         internal static ForestGiantAI Spawn(out PlayerControllerB[] players, params Vector3[] positions)
         {
             Engine.Clear();
-            players = Round.Begin(positions);
+            UnityEngine.Random.InitState(1);
+            players = Round.Begin(Array.ConvertAll(positions, _ => new Vector3(0f, 0f, -1000f)));
             ForestGiantAI giant = ForestKeeper.Spawn(Vector3.zero);
             Engine.Step(Frame);
+            for (int i = 0; i < positions.Length; i++) players[i].transform.position = positions[i];
             return giant;
         }
 
+        internal static Transform Find(Component root, string name) =>
+            Array.Find(root.GetComponentsInChildren<Transform>(true), t => t.name == name);
+
+        /// <summary>Steps whole frames for this long, the host's own part before each.</summary>
         internal static void Run(float seconds, Action eachFrame = null)
         {
-            for (float t = 0f; t < seconds; t += Frame)
+            for (int frames = (int)Math.Round(seconds / Frame); frames > 0; frames--)
             {
                 eachFrame?.Invoke();
                 Engine.Step(Frame);
             }
+        }
+
+        /// <summary>Steps frames until the condition holds; false if it still doesn't after the time given.</summary>
+        internal static bool RunUntil(Func<bool> done, float maxSeconds = 10f)
+        {
+            for (float t = 0f; t < maxSeconds; t += Frame)
+            {
+                if (done()) return true;
+                Engine.Step(Frame);
+            }
+            return done();
         }
 
         /// <summary>Sets a config entry for one test and puts the old value back when disposed.</summary>
