@@ -9,8 +9,8 @@ using UnityEngine.Audio;
 public class EnemyAI : MonoBehaviour
 {
     /// <summary>There is no network: the example plays the host, which owns every enemy.</summary>
-    public bool IsOwner { get; set; } = true;
-    public bool IsServer { get; set; } = true;
+    public bool IsOwner => true;
+    public bool IsServer => true;
 
     public bool isEnemyDead;
     public NavMeshAgent agent;

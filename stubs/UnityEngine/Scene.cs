@@ -23,16 +23,13 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Takes a game object out of the scene.</summary>
         public static void Destroy(Object obj)
         {
             if (obj is GameObject go)
             {
                 go.transform.SetParent(null, true);
                 Engine.Objects.Remove(go);
-            }
-            else if (obj is Component component)
-            {
-                component.gameObject.Components.Remove(component);
             }
         }
     }
@@ -141,11 +138,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
