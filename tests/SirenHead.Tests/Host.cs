@@ -58,6 +58,10 @@ namespace SirenHead.Tests
             return giant;
         }
 
+        /// <summary>Keeps the player this far ahead of the giant (along +Z), so a chase can't reach it.</summary>
+        internal static void KeepAhead(ForestGiantAI giant, PlayerControllerB player, float distance) =>
+            player.transform.position = giant.transform.position + new Vector3(0f, 0f, distance);
+
         internal static Transform Find(Component root, string name) =>
             Array.Find(root.GetComponentsInChildren<Transform>(true), t => t.name == name);
 

@@ -142,10 +142,10 @@ namespace SirenHead.Tests
             Assert.All(voice.OneShots, o => Assert.Equal(0.85f, o.volume));
             Assert.All(voice.OneShots, o => Assert.Matches("^SirenHead_(Wail|Radio)", o.clip.name));
 
-            Host.Run(0.25f, () => players[0].transform.position = giant.transform.position + new Vector3(0f, 0f, 25f));
+            Host.Run(0.25f, () => Host.KeepAhead(giant, players[0], 25f));
             Assert.Equal(Sounds.Scream, voice.OneShots.Last().clip);
             int heard = voice.OneShots.Count;
-            Host.Run(10f, () => players[0].transform.position = giant.transform.position + new Vector3(0f, 0f, 25f));
+            Host.Run(10f, () => Host.KeepAhead(giant, players[0], 25f));
             Assert.Equal(1, giant.currentBehaviourStateIndex);
             Assert.Equal(heard, voice.OneShots.Count);
         }
@@ -157,11 +157,11 @@ namespace SirenHead.Tests
             ForestGiantAI giant = Host.Spawn(out PlayerControllerB[] players, new Vector3(0f, 0f, -200f));
             players[0].isInHangarShipRoom = true;
             AudioSource steps = Host.Source(giant, "SirenHeadSteps");
-            Host.Run(15f, () => players[0].transform.position = giant.transform.position + new Vector3(21f, 0f, 0f));
+            Host.Run(15f, () => Host.KeepAhead(giant, players[0], 21f));
             int near = steps.OneShots.Count;
             Assert.True(near > 3);
             Assert.Equal(Enumerable.Repeat(ScreenShakeType.Small, near), HUDManager.Instance.Shakes);
-            Host.Run(15f, () => players[0].transform.position = giant.transform.position + new Vector3(23f, 0f, 0f));
+            Host.Run(15f, () => Host.KeepAhead(giant, players[0], 23f));
             Assert.True(steps.OneShots.Count > near + 3);
             Assert.Equal(near, HUDManager.Instance.Shakes.Count);
 

@@ -15,10 +15,6 @@ namespace SirenHead.Tests
 
         private static bool Chasing => giant.currentBehaviourStateIndex == 1;
 
-        // The giant's own chase keeps a target this far ahead of it, so nothing is grabbed.
-        private static void KeepAhead(PlayerControllerB player, float distance) =>
-            player.transform.position = giant.transform.position + new Vector3(0f, 0f, distance);
-
         [Fact]
         public void LockOn_CrouchingShrinksTheRadius()
         {
@@ -51,9 +47,9 @@ namespace SirenHead.Tests
 
             using (Host.Set(Plugin.ShipIsSafe, false))
             {
-                Host.Run(0.25f, () => KeepAhead(players[0], 20f));
+                Host.Run(0.25f, () => Host.KeepAhead(giant, players[0], 20f));
                 Assert.True(Chasing);
-                Host.Run(1f, () => KeepAhead(players[0], 20f));
+                Host.Run(1f, () => Host.KeepAhead(giant, players[0], 20f));
                 Assert.True(Chasing);
             }
             Host.Run(2 * Host.Frame);
@@ -100,13 +96,13 @@ namespace SirenHead.Tests
             giant.SwitchToBehaviourState(1);
             Host.Run(2 * Host.Frame);
             Assert.False(Chasing);
-            Host.Run(5.7f, () => KeepAhead(players[1], 15f));
+            Host.Run(5.7f, () => Host.KeepAhead(giant, players[1], 15f));
             Assert.False(Chasing);
             giant.inSpecialAnimation = true;
-            Host.Run(1f, () => KeepAhead(players[1], 15f));
+            Host.Run(1f, () => Host.KeepAhead(giant, players[1], 15f));
             Assert.False(Chasing);
             giant.inSpecialAnimation = false;
-            Host.Run(0.25f, () => KeepAhead(players[1], 15f));
+            Host.Run(0.25f, () => Host.KeepAhead(giant, players[1], 15f));
             Assert.True(Chasing);
         }
 
@@ -115,10 +111,10 @@ namespace SirenHead.Tests
         {
             using var distance = Host.Set(Plugin.GiveUpDistance, 100f);
             Spawn(new Vector3(0f, 0f, 25f));
-            Host.Run(0.25f, () => KeepAhead(players[0], 25f));
-            Host.Run(1f, () => KeepAhead(players[0], 99f));
+            Host.Run(0.25f, () => Host.KeepAhead(giant, players[0], 25f));
+            Host.Run(1f, () => Host.KeepAhead(giant, players[0], 99f));
             Assert.True(Chasing);
-            Host.Run(2 * Host.Frame, () => KeepAhead(players[0], 101f));
+            Host.Run(2 * Host.Frame, () => Host.KeepAhead(giant, players[0], 101f));
             Assert.False(Chasing);
         }
 
@@ -127,13 +123,13 @@ namespace SirenHead.Tests
         {
             Spawn(new Vector3(0f, 0f, 25f));
             // Longer than the vanilla give-up too, which the chase holds off.
-            Host.Run(12f, () => KeepAhead(players[0], 25f));
+            Host.Run(12f, () => Host.KeepAhead(giant, players[0], 25f));
             Assert.True(Chasing);
 
             using var max = Host.Set(Plugin.MaxChaseSeconds, 14f);
-            Host.Run(1.5f, () => KeepAhead(players[0], 25f));
+            Host.Run(1.5f, () => Host.KeepAhead(giant, players[0], 25f));
             Assert.True(Chasing);
-            Host.Run(1f, () => KeepAhead(players[0], 25f));
+            Host.Run(1f, () => Host.KeepAhead(giant, players[0], 25f));
             Assert.False(Chasing);
         }
 
@@ -141,12 +137,12 @@ namespace SirenHead.Tests
         public void Stun_StopsTheChaseButKeepsTheWindUp()
         {
             Spawn(new Vector3(0f, 0f, 25f));
-            Host.Run(1f, () => KeepAhead(players[0], 25f));
+            Host.Run(1f, () => Host.KeepAhead(giant, players[0], 25f));
             float woundUp = giant.agent.speed;
             giant.stunNormalizedTimer = 1f;
-            Host.Run(0.5f, () => KeepAhead(players[0], 25f));
+            Host.Run(0.5f, () => Host.KeepAhead(giant, players[0], 25f));
             Assert.Equal(0f, giant.agent.speed);
-            Host.Run(0.6f, () => KeepAhead(players[0], 25f));
+            Host.Run(0.6f, () => Host.KeepAhead(giant, players[0], 25f));
             Assert.InRange(giant.agent.speed, woundUp, woundUp + 0.5f);
         }
 
