@@ -119,13 +119,23 @@ namespace BepInEx.Configuration
             }
         }
 
-        /// <summary>The value the file holds under [section] key, else the default; then the file is saved.</summary>
+        /// <summary>
+        /// The value the file holds under [section] key, else the default; then the file is saved.
+        /// Text that doesn't convert to T is warned about and the default kept, as the loader does.
+        /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             T value = defaultValue;
             if (stored.TryGetValue((section, key), out string text))
             {
-                value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                try
+                {
+                    value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException)
+                {
+                    Console.WriteLine($"[Warning:BepInEx] [{section}] {key} = \"{text}\" is not a {typeof(T).Name}; keeping the default {Format(defaultValue)}");
+                }
             }
             var entry = new ConfigEntry<T>(section, key, value, description);
             entries.Add(entry);
