@@ -30,8 +30,8 @@ internal static class Program
     {
         // BepInEx's part: the config folder, then the plug-in on a GameObject (Awake runs).
         Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-        new GameObject("BepInEx_Manager").AddComponent<SirenHead.Plugin>();
-        Console.WriteLine("config: " + Path.Combine(Paths.ConfigPath, SirenHead.Plugin.Guid + ".cfg"));
+        var plugin = new GameObject("BepInEx_Manager").AddComponent<SirenHead.Plugin>();
+        Console.WriteLine("config: " + plugin.Config.ConfigFilePath);
 
         // The game's part. A fixed seed makes every run of the scene the same.
         UnityEngine.Random.InitState(7);

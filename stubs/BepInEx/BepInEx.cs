@@ -29,14 +29,8 @@ namespace BepInEx
 
     public static class Paths
     {
-        private static string configPath;
-
-        /// <summary>BepInEx/config under the working folder, unless set.</summary>
-        public static string ConfigPath
-        {
-            get => configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-            set => configPath = value;
-        }
+        /// <summary>The folder the config files go in; the loader (here the host) sets it first.</summary>
+        public static string ConfigPath { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
