@@ -31,9 +31,9 @@ namespace SirenHead.Tests
             using var height = Host.Set(Plugin.Height, 27f);
             ForestGiantAI giant = Host.Spawn(out _, new Vector3(0f, 0f, -200f));
 
-            Assert.Equal(new[] { "Dust", "RadarDot", "Flames" },
-                giant.GetComponentsInChildren<Renderer>(true).Where(r => r.enabled && !r.transform.IsChildOf(Host.Find(giant, "SirenHeadModel"))).Select(r => r.name));
             Transform model = Host.Find(giant, "SirenHeadModel");
+            Assert.Equal(new[] { "Dust", "RadarDot", "Flames" },
+                giant.GetComponentsInChildren<Renderer>(true).Where(r => r.enabled && !r.transform.IsChildOf(model)).Select(r => r.name));
             Assert.Equal(1.5f, model.localScale.x);
             Assert.Equal(new[] { "SirenHead_Dark", "SirenHead_Metal", "SirenHead_Skin" },
                 model.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.sharedMaterial.name).Distinct().OrderBy(n => n));
