@@ -332,6 +332,8 @@ internal class SirenHeadController : MonoBehaviour
         if (dead && deathTime < 0f)
         {
             deathTime = 0f;
+            // Death ends a grab in progress, so its scream and crunch never follow the death sound.
+            eatTime = -1f;
             sirenSource.Stop();
             voiceSource.Stop();
             voiceSource.PlayOneShot(Sounds.Death, Plugin.SirenVolume.Value);

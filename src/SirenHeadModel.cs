@@ -81,6 +81,10 @@ namespace SirenHead
         private Quaternion twitchCurrent = Quaternion.identity;
 
         private Vector3 grabStart, holdOffsetSeed;
+        /// <summary>
+        /// The last eatTime of the grab, which the arm keeps easing out from once the grab has ended.
+        /// </summary>
+        private float lastEatTime;
         private bool landed;
 
         // ------------------------------------------------------------- mesh cache --
@@ -457,8 +461,9 @@ namespace SirenHead
                 // 7.36.
                 highestFoot = Mathf.Max(highestFoot, drop + FootDrop);
 
-                // A footfall is counted when the swing cosine drops through zero.
-                if (lastSwingCos[i] > 0f && c <= 0f && moveBlend > .3f) events.Footfalls++;
+                // A footfall is counted when the swing cosine drops through zero. A dead body's
+                // legs keep their last pose, so its winding-down gait lands no foot.
+                if (!dead && lastSwingCos[i] > 0f && c <= 0f && moveBlend > .3f) events.Footfalls++;
                 lastSwingCos[i] = c;
             }
 
@@ -512,8 +517,11 @@ namespace SirenHead
             }
 
             // ------------------------------------------------------------------- the grab --
+            // Once the grab has ended (eatTime back at -1) the arm eases out of its last hold
+            // instead of reaching back down to the catch point.
+            if (reaching) lastEatTime = eatTime;
             if (eatBlend > 0f && !dead)
-                ReachForGrab(eatTime);
+                ReachForGrab(lastEatTime);
 
             // ------------------------------------------------------------------- the grip --
             // The grip rides the palm rather than the wrist joint, so whatever the right

@@ -108,6 +108,12 @@ namespace SirenHead.Tests
             Assert.NotEqual(Sounds.Crunch, voice.OneShots.Last().clip);
             Host.Run(0.1f);
             Assert.Equal(Sounds.Crunch, voice.OneShots.Last().clip);
+
+            // The meal over, the arm eases out of the hold instead of reaching back down.
+            float held = victim.transform.position.y;
+            Assert.True(Host.RunUntil(() => victim.isPlayerDead));
+            Host.Run(2 * Host.Frame);
+            Assert.True(Host.Find(giant, "SirenHeadGrip").position.y > held - 1f);
         }
 
         [Fact]
@@ -202,16 +208,18 @@ namespace SirenHead.Tests
             AudioSource voice = Host.Source(giant, "SirenHeadVoice"), siren = Host.Source(giant, "SirenHeadSiren");
             AudioSource steps = Host.Source(giant, "SirenHeadSteps");
             Transform root = Host.Find(giant, "SirenHeadModel");
-            Host.Run(1f);
+            // Killed in mid-stride, when the next footfall is due.
+            Host.Run(1.25f);
             players[0].isInHangarShipRoom = true;
             giant.isEnemyDead = true;
+            // A dead body's legs land no footfall before the fall does.
+            int heard = steps.OneShots.Count;
             Host.Run(Host.Frame);
             Assert.False(siren.isPlaying);
             Assert.Equal((Sounds.Death, 1f), (voice.OneShots.Last().clip, voice.OneShots.Last().volume));
 
             Host.Run(1.3f);
             Assert.InRange(Vector3.Dot(root.up, giant.transform.forward), 0.3f, 0.45f);
-            int heard = steps.OneShots.Count;
             Assert.True(Host.RunUntil(() => HUDManager.Instance.Shakes.Contains(ScreenShakeType.Big), 1.4f));
             Assert.Equal(heard + 2, steps.OneShots.Count);
             Assert.True(Vector3.Dot(root.up, giant.transform.forward) > 0.99f);
@@ -219,6 +227,15 @@ namespace SirenHead.Tests
             Assert.Equal(heard + 2, steps.OneShots.Count);
             Assert.Single(HUDManager.Instance.Shakes, ScreenShakeType.Big);
             Assert.Single(voice.OneShots, o => o.clip == Sounds.Death);
+
+            // Killed in the middle of a meal: the meal's scream and crunch never follow.
+            giant = Host.Spawn(out players, new Vector3(0f, 0f, 8f));
+            voice = Host.Source(giant, "SirenHeadVoice");
+            Assert.True(Host.RunUntil(() => players[0].inAnimationWithEnemy != null));
+            Host.Run(1f);
+            giant.isEnemyDead = true;
+            Host.Run(5f);
+            Assert.Equal(Sounds.Death, voice.OneShots.Last().clip);
         }
 
         [Fact]
