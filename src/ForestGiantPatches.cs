@@ -1,6 +1,5 @@
 using GameNetcodeStuff;
 using HarmonyLib;
-using UnityEngine;
 
 namespace SirenHead
 {
@@ -53,16 +52,16 @@ namespace SirenHead
         private static void UpdatePostfix(ForestGiantAI __instance)
         {
             // This runs after the vanilla Update has finished for this frame.
-            SirenHeadController sh = Get(__instance);
-            if (sh != null) sh.AfterGiantUpdate();
+            SirenHeadController controller = Get(__instance);
+            if (controller != null) controller.AfterGiantUpdate();
         }
 
         [HarmonyPatch("DoAIInterval")]
         [HarmonyPostfix]
         private static void DoAIIntervalPostfix(ForestGiantAI __instance)
         {
-            SirenHeadController sh = Get(__instance);
-            if (sh != null) sh.AfterAIInterval();
+            SirenHeadController controller = Get(__instance);
+            if (controller != null) controller.AfterAIInterval();
         }
 
         // Runs before the vanilla body and tells the controller who is being grabbed.
@@ -70,9 +69,9 @@ namespace SirenHead
         [HarmonyPrefix]
         private static void BeginEatPlayerPrefix(ForestGiantAI __instance, PlayerControllerB playerBeingEaten)
         {
-            SirenHeadController sh = Get(__instance);
+            SirenHeadController controller = Get(__instance);
             // A null player is never passed on to the controller.
-            if (sh != null && playerBeingEaten != null) sh.OnGrab(playerBeingEaten);
+            if (controller != null && playerBeingEaten != null) controller.OnGrab(playerBeingEaten);
         }
 
         // A Forest Keeper that is not Siren Head has no controller, so this returns null for it.

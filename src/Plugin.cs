@@ -5,7 +5,7 @@ using HarmonyLib;
 
 namespace SirenHead
 {
-    [BepInPlugin(Guid, PluginName, "1.0.0")]
+    [BepInPlugin(Guid, PluginName, Version)]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>

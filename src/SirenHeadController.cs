@@ -1,4 +1,3 @@
-using System;
 using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
@@ -347,22 +346,22 @@ internal class SirenHeadController : MonoBehaviour
         UpdateAmbient(dt, state, dead);
         UpdateGrab(dt, eating);
 
-        Transform heldOn = null;
+        Transform lookTarget = null;
         // During a grab the head follows the hand. During a chase it follows the chased player's
         // camera, or the player's body if there is no camera.
         if (eatTime >= 0f)
         {
-            heldOn = model.Grip;
+            lookTarget = model.Grip;
         }
         else if (chasing && ai.chasingPlayer != null)
         {
-            heldOn = ai.chasingPlayer.gameplayCamera != null
+            lookTarget = ai.chasingPlayer.gameplayCamera != null
                 ? ai.chasingPlayer.gameplayCamera.transform
                 : ai.chasingPlayer.transform;
         }
 
         SirenHeadModel.Events events =
-            model.Animate(dt, chasing, eating, eatTime, deathTime, ai.stunNormalizedTimer > 0f, heldOn);
+            model.Animate(dt, chasing, eating, eatTime, deathTime, ai.stunNormalizedTimer > 0f, lookTarget);
         if (events.Footfalls > 0)
         {
             // Any number of footfalls in a frame plays a single step.
