@@ -23,10 +23,7 @@ namespace SirenHead
         private const float Thigh         = 4.9f;
         private const float Shin          = 5.1f;
         private const float FootDrop      = 0.42f;
-        /// <summary>
-        /// Thigh + Shin + FootDrop (4.9 + 5.1 + 0.42).
-        /// </summary>
-        private const float StandHip      = 10.42f;
+        private const float StandHip      = Thigh + Shin + FootDrop;
 
         private const float HipHalfWidth      = 0.50f;
         private const float TorsoLength       = 3.70f;
@@ -201,7 +198,7 @@ namespace SirenHead
             // depth factor.
             Part(spine, "Torso", Meshes.Get("Torso", () => Profile(
                 new[] { 0f, .5f, 1f, 1.6f, 2.2f, 2.8f, 3.3f, TorsoLength },
-                new[] { FootDrop, .36f, .40f, .62f, .80f, .80f, .66f, .38f }, 14)), skin)
+                new[] { .42f, .36f, .40f, .62f, .80f, .80f, .66f, .38f }, 14)), skin)
                 .localScale = new Vector3(1f, 1f, .6f);
 
             for (int i = 0; i < 6; i++)
@@ -294,7 +291,7 @@ namespace SirenHead
 
             for (int i = 0; i < 6; i++)
             {
-                float y = .30f + i * FootDrop;
+                float y = .30f + i * .42f;
                 Part(neck, "NeckKnob" + i, Meshes.Get("NeckKnob" + i, () => Tube(new[]
                 {
                     V(0, y - .07f, 0f), V(0, y, -.02f), V(0, y + .07f, 0f)
@@ -310,7 +307,7 @@ namespace SirenHead
 
             Part(Head, "Bracket", Meshes.Get("Bracket", () => Tube(new[]
             {
-                V(-FootDrop, .28f, 0), V(0f, .30f, 0), V( FootDrop, .28f, 0)
+                V(-.42f, .28f, 0), V(0f, .30f, 0), V( .42f, .28f, 0)
             }, new[] { .07f, .09f, .07f }, 6)), metal);
 
             for (int i = 0; i < 2; i++)
@@ -333,7 +330,7 @@ namespace SirenHead
 
                 Part(Head, "Cable" + i, Meshes.Get("Cable" + i, () => Tube(new[]
                 {
-                    V(side * FootDrop, .18f, -.12f), V(side * .52f, -.45f, -.24f),
+                    V(side * .42f, .18f, -.12f), V(side * .52f, -.45f, -.24f),
                     V(side * .36f, -1.10f, -.22f), V(side * .16f, -1.60f, -.12f), V(side * .10f, -1.90f, -.08f)
                 }, new[] { .035f, .035f, .035f, .035f, .030f }, 5)), throat);
             }
@@ -658,11 +655,9 @@ namespace SirenHead
                 target = reachPosition + sway * (.5f * Scale * release);
             }
 
-            // The elbow bends back, outward and down.
-            var sideway = Root.parent.right;
             // Arm 1 is on the +X side, so this pole bends the elbow back, out to the right and
             // down.
-            var pole = -Root.parent.forward * .4f + sideway * .8f - Vector3.up * .4f;
+            var pole = -Root.parent.forward * .4f + Root.parent.right * .8f - Vector3.up * .4f;
 
             // Only arm 1 is solved, and the grip is taken from the same arm's wrist.
             SolveArm(1, target, pole, eatBlend);
@@ -674,9 +669,9 @@ namespace SirenHead
         /// </summary>
         private void SolveArm(int i, Vector3 target, Vector3 pole, float weight)
         {
-            // The lower length is Forearm plus PalmCenter (4.00 + 0.55), so the solved tip lands
-            // on the palm centre the grip hangs from. It has to track both constants.
-            float l1 = UpperArm * Scale, l2 = 4.55f * Scale;
+            // The lower length includes the palm, so the solved tip lands on the palm centre the
+            // grip hangs from.
+            float l1 = UpperArm * Scale, l2 = (Forearm + PalmCenter) * Scale;
             var a = shoulder[i].position;
 
             var toTarget = target - a;
@@ -693,7 +688,7 @@ namespace SirenHead
             float sin = Mathf.Sqrt(1f - cos * cos);
             // Projecting the pole off the reach axis leaves only the bend plane. If the pole lies
             // along the axis, the body's right is used so the normalise never sees a zero vector.
-            var bend = (pole - Vector3.Dot(pole, axis) * axis);
+            var bend = pole - Vector3.Dot(pole, axis) * axis;
             if (bend.sqrMagnitude < 1e-4f)
                 bend = Vector3.Cross(axis, Root.parent.right);
             bend.Normalize();
@@ -734,7 +729,7 @@ namespace SirenHead
         private static float ChestRadius(float y)
         {
             float[] heights = { 0f, .5f, 1f, 1.6f, 2.2f, 2.8f, 3.3f, TorsoLength };
-            float[] radii = { FootDrop, .36f, .40f, .62f, .80f, .80f, .66f, .38f };
+            float[] radii = { .42f, .36f, .40f, .62f, .80f, .80f, .66f, .38f };
             // Past the last height the top radius is returned. Mathf.Lerp clamps, so heights below
             // zero give the first radius.
             for (int i = 0; i < heights.Length - 1; i++)
@@ -855,16 +850,14 @@ namespace SirenHead
             for (int i = 0; i < n; i++)
             {
                 // Central difference inside the path, one-sided at the ends.
-                var tangent_ = points[Mathf.Min(i + 1, n - 1)] - points[Mathf.Max(i - 1, 0)];
-                var t = tangent_.normalized;
+                var t = (points[Mathf.Min(i + 1, n - 1)] - points[Mathf.Max(i - 1, 0)]).normalized;
 
                 if (i == 0)
                 {
                     // A seed axis nearly parallel to the tangent gives a near-zero cross product,
                     // so near-vertical paths seed from X.
                     var axisUp = Mathf.Abs(t.y) < .9f ? Vector3.up : Vector3.right;
-                    var normal = Vector3.Cross(t, axisUp);
-                    right = normal.normalized;
+                    right = Vector3.Cross(t, axisUp).normalized;
                     forward = t;
                 }
                 else
