@@ -43,7 +43,7 @@ namespace SirenHead
                 else if (cycle < 0.78f) shape = Lerp(0.94f, 0f, SmoothStep((cycle - 0.5f) / 0.28f));
                 else shape = 0f;
 
-                var hz = Lerp(165f, 530f, shape) * (1d + 0.012 * Math.Sin(33.3008821280518 * t));
+                var hz = Lerp(165f, 530f, shape) * (1d + 0.012 * Math.Sin(TwoPi * 5.3 * t));
                 p1 += hz / SampleRate;
                 p2 += hz * 1.19 / SampleRate;
                 // The 0.4% detune makes beating; at 530 Hz that is about 2.1 Hz.
@@ -78,7 +78,7 @@ namespace SirenHead
             var result = new float[total];
             var echo = new Echo(0.33f);
             double phaseA = 0, phaseB = 0;
-            var toneEnv = 0f;
+            var smoothTone = 0f;
             var lowpass = 0f;
 
             for (var i = 0; i < total; i++)
@@ -94,15 +94,15 @@ namespace SirenHead
                 if (t < 2.15f)
                 {
                     var rise = SmoothStep(Math.Min(1f, t / 0.28f));
-                    var hz = Lerp(260f, 780f, rise) * (1d + 0.035 * Math.Sin(38.955748904513435 * t) * rise);
+                    var hz = Lerp(260f, 780f, rise) * (1d + 0.035 * Math.Sin(TwoPi * 6.2 * t) * rise);
                     phaseA += hz / SampleRate;
                     phaseB += hz * 1.5 / SampleRate;
                     var tone = Rotor(phaseA) * 0.6f + Saw(phaseB) * 0.25f;
-                    toneEnv += (tone - toneEnv) * 0.6f;
+                    smoothTone += (tone - smoothTone) * 0.6f;
                     // The 40 ms fade-in avoids a click at the start.
                     var onset = Math.Min(1f, t / 0.04f);
                     var sustainEnd = t > 1.95f ? 1f - (t - 1.95f) / 0.2f : 1f;
-                    raw = (float)Math.Tanh((toneEnv + air * 0.18f) * 4f) * onset * sustainEnd;
+                    raw = (float)Math.Tanh((smoothTone + air * 0.18f) * 4f) * onset * sustainEnd;
                 }
                 else
                 {
@@ -128,7 +128,7 @@ namespace SirenHead
             double phase = 0;
             var tone = 0f;
             var gate = 1f;
-            var intoGate = 0;
+            var gateLeft = 0;
 
             for (var i = 0; i < total; i++)
             {
@@ -141,9 +141,9 @@ namespace SirenHead
                 var noise = (float)(rng.NextDouble() * 2 - 1);
 
                 // к концу перебои всё чаще
-                if (--intoGate <= 0)
+                if (--gateLeft <= 0)
                 {
-                    intoGate = (int)(Range(rng, 0.02f, 0.09f) * SampleRate);
+                    gateLeft = (int)(Range(rng, 0.02f, 0.09f) * SampleRate);
                     gate = rng.NextDouble() < 0.25 + progress * 0.6 ? 0.1f : 1f;
                 }
 
@@ -166,51 +166,51 @@ namespace SirenHead
             var rng = new Random(seed);
             // Parameters are drawn before the loop, and any change to the order of rng calls
             // changes every sound made from the same seed.
-            float tone = Range(rng, 38f, 52f);
-            float hiss = Range(rng, 170f, 290f);
-            float bowStart = Range(rng, 0.05f, 0.14f);
+            float impactHz = Range(rng, 38f, 52f);
+            float scrapeHz = Range(rng, 170f, 290f);
+            float scrapeStart = Range(rng, 0.05f, 0.14f);
             int total = (int)(1.3 * SampleRate);
             var result = new float[total];
             double ph1 = 0, ph2 = 0;
-            var jetLp = 0f;
-            var rasp2 = 0f;
-            var corr = 0f;
-            var corrGate = 0f;
+            var clickLp = 0f;
+            var clackLp = 0f;
+            var scrapeEnv = 0f;
+            var nextScrape = 0f;
 
             for (var i = 0; i < total; i++)
             {
                 var t = i / (float)SampleRate;
-                var n1 = (float)(rng.NextDouble() * 2 - 1);
+                var noise = (float)(rng.NextDouble() * 2 - 1);
 
                 // глухой удар
-                ph1 += tone * (0.7 + 0.5 * Math.Exp(-t * 12)) / SampleRate;
+                ph1 += impactHz * (0.7 + 0.5 * Math.Exp(-t * 12)) / SampleRate;
                 var impact = (float)Math.Sin(TwoPi * ph1) * (float)Math.Exp(-t * 6.5) * Math.Min(1f, t / 0.006f);
 
                 // щелчок и стук
-                jetLp += (n1 - jetLp) * 0.18f;
-                var click = jetLp * (float)Math.Exp(-t * 16) * 0.9f;
-                rasp2 += (n1 - rasp2) * 0.015f;
-                var clack = rasp2 * (float)Math.Exp(-t * 2.5) * 3f;
+                clickLp += (noise - clickLp) * 0.18f;
+                var click = clickLp * (float)Math.Exp(-t * 16) * 0.9f;
+                clackLp += (noise - clackLp) * 0.015f;
+                var clack = clackLp * (float)Math.Exp(-t * 2.5) * 3f;
 
                 // скрежет подошвы
-                float bow = 0f;
+                float scrape = 0f;
                 // The scrape window is 0.32 s long. Its sine envelope is zero at both ends, so
                 // entry and exit add no steps.
-                if (t > bowStart && t < bowStart + 0.32f)
+                if (t > scrapeStart && t < scrapeStart + 0.32f)
                 {
-                    var u = t - bowStart;
+                    var u = t - scrapeStart;
                     // The scrape retriggers every 8 to 25 ms.
-                    if (u >= corrGate)
+                    if (u >= nextScrape)
                     {
-                        corr = 1f;
-                        corrGate = u + Range(rng, 0.008f, 0.025f);
+                        scrapeEnv = 1f;
+                        nextScrape = u + Range(rng, 0.008f, 0.025f);
                     }
-                    corr *= 0.996f;
-                    ph2 += hiss * (1 - u * 0.6) / SampleRate;
-                    bow = Saw(ph2) * corr * (float)Math.Sin(Math.PI * u / 0.32f) * 0.22f;
+                    scrapeEnv *= 0.996f;
+                    ph2 += scrapeHz * (1 - u * 0.6) / SampleRate;
+                    scrape = Saw(ph2) * scrapeEnv * (float)Math.Sin(Math.PI * u / 0.32f) * 0.22f;
                 }
 
-                result[i] = (float)Math.Tanh((impact * 1.3f + click + clack + bow) * 1.4f);
+                result[i] = (float)Math.Tanh((impact * 1.3f + click + clack + scrape) * 1.4f);
             }
 
             Normalize(result, 0.95f);
@@ -239,18 +239,18 @@ namespace SirenHead
             float freq = Range(rng, 95f, 135f);
             int gate = 0;
             float gateTarget = 0f;
-            float corrEnv = 0f;
-            float pad = 0f;
+            float lineEnv = 0f;
+            float swell = 0f;
 
             for (var i = 0; i < count; i++)
             {
                 var t = i / (float)SampleRate;
                 var n = (float)(rng.NextDouble() * 2 - 1);
                 // A swell starts on average every third of a second and decays very slowly.
-                if (rng.NextDouble() < 1.0 / 14700.0) pad = 1f;
-                pad *= 0.99995f;
-                var white = rng.NextDouble() < 0.002 ? n * 3 : 0; // щелчок
-                var source = (float)bandA.Process(n) * (0.25f + 0.75f * pad) + white * 0.3f;
+                if (rng.NextDouble() < 1.0 / 14700.0) swell = 1f;
+                swell *= 0.99995f;
+                var click = rng.NextDouble() < 0.002 ? n * 3 : 0; // щелчок
+                var source = (float)bandA.Process(n) * (0.25f + 0.75f * swell) + click * 0.3f;
 
                 float line = 0f;
                 if (t > onsetAt && t < dropAt)
@@ -260,18 +260,18 @@ namespace SirenHead
                         gate = (int)(Range(rng, 0.07f, 0.17f) * SampleRate);
                         peak1.SetBandpass(Range(rng, 280f, 820f), 5);
                         peak2.SetBandpass(Range(rng, 900f, 2300f), 7);
-                        // One in five gates targets silence. corrEnv glides toward the target at
+                        // One in five gates targets silence. lineEnv glides toward the target at
                         // 0.002 per sample, so changes are not abrupt.
-                        gateTarget = (rng.NextDouble() < 0.2 ? 0f : Range(rng, 0.5f, 1f));
+                        gateTarget = rng.NextDouble() < 0.2 ? 0f : Range(rng, 0.5f, 1f);
                         freq *= Range(rng, 0.93f, 1.07f);
                         // The multiplicative drift is clamped to the 80 to 160 Hz range.
                         freq = Math.Max(80, Math.Min(160, freq));
                     }
-                    corrEnv += (gateTarget - corrEnv) * 0.002f;
+                    lineEnv += (gateTarget - lineEnv) * 0.002f;
 
                     ph += freq / SampleRate;
                     var buzz = Saw(ph) + n * 0.15f;
-                    line = (float)(peak1.Process(buzz) * 1.2 + peak2.Process(buzz) * 0.8) * corrEnv;
+                    line = (float)(peak1.Process(buzz) * 1.2 + peak2.Process(buzz) * 0.8) * lineEnv;
                     line = (float)bandB.Process(Math.Tanh(line * 3)) * 1.5f;
                 }
 
@@ -282,19 +282,14 @@ namespace SirenHead
                     var u = (t - sigAt) / 0.9f;
                     // ph2 only advances inside the window, and its pitch goes from 900 Hz up to
                     // 2300 Hz and back.
-                    phase2(u);
+                    ph2 += Lerp(900f, 2300f, (float)Math.Sin(Math.PI * u)) / SampleRate;
                     signature = (float)Math.Sin(TwoPi * ph2) * (float)Math.Sin(Math.PI * u) * 0.12f;
                 }
 
                 // There is a 150 ms fade-in and a 400 ms fade-out that reaches 0 exactly at total.
                 var env = Math.Min(1f, t / 0.15f) * Math.Min(1f, (total - t) / 0.4f);
-                var raw = (float)Math.Tanh((source * 0.6f + line + signature) * 1.6f) * (float)env;
+                var raw = (float)Math.Tanh((source * 0.6f + line + signature) * 1.6f) * env;
                 result[i] = raw + echo.Process(raw, 0.3f) * 0.3f;
-
-                void phase2(float u)
-                {
-                    ph2 += Lerp(900f, 2300f, (float)Math.Sin(Math.PI * u)) / SampleRate;
-                }
             }
 
             Normalize(result, 0.8f);
@@ -325,7 +320,7 @@ namespace SirenHead
                 else if (t < holdUntil) shape = 1f;
                 else shape = 1f - SmoothStep((t - holdUntil) / (total - holdUntil - 0.3f));
                 double hz = Lerp(start, top, Math.Max(0, shape));
-                hz *= 1 + 0.01 * Math.Sin(25.7610597594363 * t); // лёгкое вибрато
+                hz *= 1 + 0.01 * Math.Sin(TwoPi * 4.1 * t); // лёгкое вибрато
                 ph1 += hz / SampleRate;
                 ph2 += hz * 1.19 / SampleRate;
                 var body = Rotor(ph1) * 0.6f + Rotor(ph2) * 0.4f;
@@ -350,34 +345,34 @@ namespace SirenHead
             // There are 11 flakes spaced 15 to 60 ms apart; the first is at 0 and the last starts
             // by 0.6 s.
             for (var i = 0; i < 11; i++) { flakeAt[i] = at; flakePitch[i] = Range(rng, 1400f, 3200f); at += Range(rng, 0.015f, 0.06f); }
-            float liveLp = 0f;
-            var pad = 0f;
+            float lowpass = 0f;
+            var rumbleLp = 0f;
             for (var i = 0; i < total; i++)
             {
                 var t = i / (float)SampleRate;
                 var hiss = (float)(rng.NextDouble() * 2 - 1);
-                liveLp += (hiss - liveLp) * 0.3f;
-                var live = hiss - liveLp;
+                lowpass += (hiss - lowpass) * 0.3f;
+                var air = hiss - lowpass;
 
                 // The rate of bend is 1 - t, so this tone's pitch falls linearly to zero at t = 1
                 // s.
                 var bend = t * (1 - t * 0.5);
-                var harm1 = (float)Math.Sin(439.822971502571 * bend) * (float)Math.Exp(-t * 9f) * 0.8f;
-                pad += (hiss - pad) * 0.06f;
-                var harm2 = pad * (float)Math.Exp(-t * 5f) * 2.2f
-                    * (0.6f + 0.4f * (float)Math.Sin(81.68140899333463 * t));
-                harm1 += harm2;
-                for (var i2 = 0; i2 < 11; i2++)
+                var mix = (float)Math.Sin(TwoPi * 70 * bend) * (float)Math.Exp(-t * 9f) * 0.8f;
+                rumbleLp += (hiss - rumbleLp) * 0.06f;
+                var rumble = rumbleLp * (float)Math.Exp(-t * 5f) * 2.2f
+                    * (0.6f + 0.4f * (float)Math.Sin(TwoPi * 13 * t));
+                mix += rumble;
+                for (var f = 0; f < 11; f++)
                 {
-                    if (t < flakeAt[i2]) continue;
-                    var u = t - flakeAt[i2];
+                    if (t < flakeAt[f]) continue;
+                    var u = t - flakeAt[f];
                     // Each flake sounds for at most 80 ms.
                     if (u > 0.08f) continue;
-                    harm1 += ((float)Math.Sin(TwoPi * flakePitch[i2] * u) * 0.5f * (float)Math.Exp(-u * 450f)
-                        + live * (float)Math.Exp(-u * 600f)) * 0.8f;
+                    mix += ((float)Math.Sin(TwoPi * flakePitch[f] * u) * 0.5f * (float)Math.Exp(-u * 450f)
+                        + air * (float)Math.Exp(-u * 600f)) * 0.8f;
                 }
 
-                result[i] = (float)Math.Tanh(harm1 * 1.5f);
+                result[i] = (float)Math.Tanh(mix * 1.5f);
             }
             Normalize(result, 0.9f);
             return result;
