@@ -89,7 +89,7 @@ namespace SirenHead
             Noise mottle = new Noise(17, 28, 3);   // blotchy patches of colour
             Noise pores = new Noise(29, 64, 6);    // tiny pockmarks
             Noise veins = new Noise(41, 5, 3);     // dark veining
-            Noise bruise = new Noise(53, 10, 2);   // faint pale seams
+            Noise seams = new Noise(53, 10, 2);    // faint pale seams
 
             for (int y = 0; y < size; y++)
             {
@@ -108,7 +108,7 @@ namespace SirenHead
                     float vein = veins.Fbm(u, v, 3);
                     // This ridge is 1 only where the noise is exactly 0.5 and falls off steeply:
                     // 0.4 gives 0.8^10, about 0.11.
-                    float seam = Mathf.Pow(1f - Mathf.Abs(bruise.Fbm(u, v, 2) * 2f - 1f), 10f);
+                    float seam = Mathf.Pow(1f - Mathf.Abs(seams.Fbm(u, v, 2) * 2f - 1f), 10f);
 
                     // Dried skin: dull brown base, paler in the mottled patches.
                     Color c = Color.Lerp(new Color(0.070f, 0.045f, 0.032f), new Color(0.270f, 0.180f, 0.120f), m * m * 1.2f);
